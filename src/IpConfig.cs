@@ -1,0 +1,398 @@
+namespace LorlaVel
+{
+    using System;
+    using System.Collections;
+    using System.Collections.Generic;
+    using System.Runtime.ExceptionServices;
+    using System.Runtime.InteropServices;
+
+    public class IpConfig
+        : IDisposable
+    {
+        private bool _disposed;
+
+        private unsafe VALVOBEX_COMMUNICATIONS.NativeIpConfig* _pCamera;
+
+        public unsafe IpConfig()
+            : base()
+        {
+            // No native instance exists until _pCamera is assigned; until then every query reports
+            // not connected.
+            this._pCamera = null;
+        }
+
+        private void __dtor()
+        {
+            this.Clear(true);
+            GC.SuppressFinalize(this);
+        }
+
+        private void __finalize()
+        {
+            this.Clear(false);
+        }
+
+        #region Methods
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        public unsafe bool IsConnected()
+        {
+            VALVOBEX_COMMUNICATIONS.NativeIpConfig* _pCamera = this._pCamera;
+            if (_pCamera == null)
+            {
+                return false;
+            }
+
+            return Module1.__ExtMarker_IpConfig__IsConnected(_pCamera);
+        }
+
+        public unsafe void Disconnect()
+        {
+            VALVOBEX_COMMUNICATIONS.NativeIpConfig* pNativeInstance = this._pCamera;
+            if (pNativeInstance != null)
+            {
+                Module1.__ExtMarker_IpConfig__Disconnect(pNativeInstance);
+                // Disconnect tears down the native instance as well as the link, so after this
+                // call IsConnected, EnableDhcp and both DHCP properties report not connected until
+                // a new instance is assigned to _pCamera.
+                VALVOBEX_COMMUNICATIONS.NativeIpConfig* __pNativeInstanceToBeDeleted = this._pCamera;
+                if (__pNativeInstanceToBeDeleted != null)
+                {
+                    Module1.__ExtMarker_IpConfig__Destroy(__pNativeInstanceToBeDeleted);
+                    Module1.delete(__pNativeInstanceToBeDeleted, 4u);
+                }
+
+                this._pCamera = null;
+            }
+        }
+
+        public unsafe CameraError EnableDhcp()
+        {
+            VALVOBEX_COMMUNICATIONS.NativeIpConfig* pNativeInstance = this._pCamera;
+            // The connection is checked before the native DHCP call, so a missing or disconnected
+            // camera yields CameraNotConnected rather than a converted native code.
+            if (pNativeInstance == null || !Module1.__ExtMarker_IpConfig__IsConnected(pNativeInstance))
+            {
+                return CameraError.CameraNotConnected;
+            }
+
+            return ConvertErrorCodeToCameraError(Module1.__ExtMarker_IpConfig__EnableDhcp(this._pCamera));
+        }
+
+        #endregion
+
+        #region Properties
+
+        public virtual unsafe bool IsSetDhcpSupported
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get
+            {
+                VALVOBEX_COMMUNICATIONS.NativeIpConfig* _pCamera = this._pCamera;
+                // When there is no native instance or it is not connected, this reports false, so
+                // false can mean either "unsupported" or "no camera".
+                if (_pCamera == null || !Module1.__ExtMarker_IpConfig__IsConnected(_pCamera))
+                {
+                    return false;
+                }
+
+                return Module1.__ExtMarker_IpConfig__IsSetDhcpSupported(this._pCamera);
+            }
+        }
+
+        public virtual unsafe bool IsDhcpEnabled
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get
+            {
+                VALVOBEX_COMMUNICATIONS.NativeIpConfig* _pCamera = this._pCamera;
+                // As with IsSetDhcpSupported, false is also returned when no camera is connected,
+                // not only when DHCP is off.
+                if (_pCamera == null || !Module1.__ExtMarker_IpConfig__IsConnected(_pCamera))
+                {
+                    return false;
+                }
+
+                return Module1.__ExtMarker_IpConfig__IsDhcpEnabled(this._pCamera);
+            }
+        }
+
+        #endregion
+
+        /// <summary>
+        /// Maps native codes onto CameraError: 0 means no error, 6 a failed connection, 29 a locked
+        /// camera and 30 a camera that was not found. Every other value, including negative ones
+        /// and codes above 30, becomes UnkownError.
+        /// </summary>
+        private CameraError ConvertErrorCodeToCameraError(int error)
+        {
+            switch (error)
+            {
+                case 0:
+                {
+                    return CameraError.ConnectionNoError;
+                }
+                case 1:
+                case 2:
+                case 3:
+                case 4:
+                case 5:
+                {
+                    return CameraError.UnkownError;
+                }
+                case 6:
+                {
+                    return CameraError.ConnectionFailed;
+                }
+                case 7:
+                case 8:
+                case 9:
+                case 10:
+                case 11:
+                case 12:
+                case 13:
+                case 14:
+                case 15:
+                case 16:
+                case 17:
+                case 18:
+                case 19:
+                case 20:
+                case 21:
+                case 22:
+                case 23:
+                case 24:
+                case 25:
+                case 26:
+                case 27:
+                case 28:
+                {
+                    return CameraError.UnkownError;
+                }
+                case 29:
+                {
+                    return CameraError.CameraLocked;
+                }
+                case 30:
+                {
+                    return CameraError.CameraNotFound;
+                }
+            }
+
+            return CameraError.UnkownError;
+        }
+
+        #region Cleanup
+
+        private unsafe void Clear([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            // Only the disposing path frees the native instance; the finalizer path returns here
+            // without touching _pCamera, so an IpConfig that is never disposed keeps its native
+            // instance alive.
+            if (this._disposed || !disposing)
+            {
+                return;
+            }
+
+            VALVOBEX_COMMUNICATIONS.NativeIpConfig* __pNativeInstanceToBeDeleted;
+            VALVOBEX_COMMUNICATIONS.NativeIpConfig* _pCamera = this._pCamera;
+            if (_pCamera != null)
+            {
+                // Destroy runs before delete, matching the order used in Disconnect; the native
+                // object is shut down first and its memory released second.
+                __pNativeInstanceToBeDeleted = _pCamera;
+                Module1.__ExtMarker_IpConfig__Destroy(__pNativeInstanceToBeDeleted);
+                Module1.delete(__pNativeInstanceToBeDeleted, 4u);
+            }
+
+            // Clearing the pointer and setting the flag make a second Dispose or Clear a no-op, so
+            // Destroy and delete never run twice on one instance.
+            this._pCamera = null;
+            this._disposed = true;
+        }
+
+        [HandleProcessCorruptedStateExceptions]
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        {
+            if (A_0)
+            {
+                this.Clear(true);
+                GC.SuppressFinalize(this);
+            }
+            else
+            {
+                this.Clear(false);
+            }
+        }
+
+        #endregion
+
+        public void Dispose()
+        {
+            // Dispose(true) already suppresses finalization, so the second call here has no
+            // further effect.
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+    #region Native Handlers
+
+    public unsafe delegate void NativeHandlerDeviceError(int error, std.NativeBasicString* errorMsg, void* pArgs);
+
+    public unsafe delegate void NativeHandlerDeviceFound(VALVOBEX_CAMERA.Identity* identity, void* pArgs);
+
+    public unsafe delegate void NativeHandlerDeviceLost(std.NativeBasicString* name, void* pArgs);
+
+    public delegate void NativeHandlerErrorEvent(std.error_code ec);
+
+    public unsafe delegate void NativeHandlerImageReady(VALVOBEX_CAMERA.ImageInfo* pInfo, void* pArgs);
+
+    public delegate void NativeHandlerStreamError(std.error_code ec);
+
+    #endregion
+
+    #region Enums
+
+    /// <summary>
+    /// Values are single bits, so they can be combined with bitwise OR; All sets every bit except
+    /// the sign bit, which also covers bits with no named value.
+    /// </summary>
+    [Flags]
+    public enum ScanDevicesFlag
+        : int
+    {
+        None = 0x0000,
+
+        Usb = 0x0001,
+
+        Network = 0x0002,
+
+        Firewire = 0x0004,
+
+        Emulator = 0x0008,
+
+        Bluetooth = 0x0010,
+
+        Ebus = 0x0020,
+
+        All = 0x7FFFFFFF,
+    }
+
+    public enum AuthenticationStatus
+        : int
+    {
+        pending,
+
+        approved,
+
+        unknown,
+    }
+
+    /// <summary>
+    /// ConnectionNoError is fixed at 0 and the rest follow in order from 1; this numbering is
+    /// separate from the native codes that ConvertErrorCodeToCameraError takes as input.
+    /// </summary>
+    public enum CameraError
+        : int
+    {
+        ConnectionNoError = 0,
+
+        ConnectionFailed,
+
+        CameraNotFound,
+
+        CameraLocked,
+
+        CameraNotConnected,
+
+        UnkownError
+    }
+
+    #endregion
+}
+
+namespace CrtImplementationDetails
+{
+    using System;
+    using System.Collections;
+    using System.Runtime.CompilerServices;
+    using System.Runtime.ConstrainedExecution;
+    using System.Security;
+    using System.Threading;
+
+    internal class ModuleUninitializer : Stack
+    {
+        private static object @lock;
+
+        internal static ModuleUninitializer _ModuleUninitializer;
+
+        /// <summary>
+        /// The handler is prepared and pushed while the lock is held, so registration cannot
+        /// interleave with SingletonDomainUnload walking the stack.
+        /// </summary>
+        [SecuritySafeCritical]
+        internal void AddHandler(EventHandler handler)
+        {
+            bool locked = false;
+            RuntimeHelpers.PrepareConstrainedRegions();
+            try
+            {
+                RuntimeHelpers.PrepareConstrainedRegions();
+                Monitor.Enter(ModuleUninitializer.@lock, ref locked);
+                RuntimeHelpers.PrepareDelegate(handler);
+                this.Push(handler);
+            }
+            finally
+            {
+                if (locked)
+                {
+                    Monitor.Exit(ModuleUninitializer.@lock);
+                }
+            }
+        }
+
+        [SecurityCritical]
+        static ModuleUninitializer()
+        {
+            ModuleUninitializer.@lock = new object();
+            ModuleUninitializer._ModuleUninitializer = new ModuleUninitializer();
+        }
+
+        [SecuritySafeCritical]
+        private ModuleUninitializer()
+            : base()
+        {
+            // One handler is attached to both DomainUnload and ProcessExit, so every registered
+            // handler runs on whichever event fires, and may run again if both fire.
+            EventHandler handler = new EventHandler(this.SingletonDomainUnload);
+            AppDomain.CurrentDomain.DomainUnload += handler;
+            AppDomain.CurrentDomain.ProcessExit += handler;
+        }
+
+        [SecurityCritical]
+        [PrePrepareMethod]
+        private void SingletonDomainUnload(object source, EventArgs arguments)
+        {
+            bool locked = false;
+            RuntimeHelpers.PrepareConstrainedRegions();
+            try
+            {
+                RuntimeHelpers.PrepareConstrainedRegions();
+                Monitor.Enter(ModuleUninitializer.@lock, ref locked);
+                // The enumerator of a Stack yields the most recently pushed item first, so
+                // handlers run in reverse order of registration.
+                foreach (EventHandler handler in this)
+                {
+                    handler(source, arguments);
+                }
+            }
+            finally
+            {
+                if (locked)
+                {
+                    Monitor.Exit(ModuleUninitializer.@lock);
+                }
+            }
+        }
+    }
+}
