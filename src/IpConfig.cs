@@ -34,6 +34,16 @@ namespace LorlaVel
 
         #region Methods
 
+        /// <summary>
+        /// Connects a new native instance to the camera; an earlier one is torn down first.
+        /// </summary>
+        public unsafe CameraError Connect(Identity identity)
+        {
+            this.Disconnect();
+            this._pCamera = Module1.__ExtMarker_IpConfig__Create();
+            return ConvertErrorCodeToCameraError(Module1.__ExtMarker_IpConfig__Connect(this._pCamera, identity.DeviceIdentifier));
+        }
+
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool IsConnected()
         {
@@ -124,7 +134,7 @@ namespace LorlaVel
         /// camera and 30 a camera that was not found. Every other value, including negative ones
         /// and codes above 30, becomes UnkownError.
         /// </summary>
-        private CameraError ConvertErrorCodeToCameraError(int error)
+        internal static CameraError ConvertErrorCodeToCameraError(int error)
         {
             switch (error)
             {
@@ -237,15 +247,15 @@ namespace LorlaVel
     }
     #region Native Handlers
 
-    public unsafe delegate void NativeHandlerDeviceError(int error, std.NativeBasicString* errorMsg, void* pArgs);
+    public unsafe delegate void NativeHandlerDeviceError(int error, std.String* errorMsg, void* pArgs);
 
-    public unsafe delegate void NativeHandlerDeviceFound(VALVOBEX_CAMERA.Identity* identity, void* pArgs);
+    public unsafe delegate void NativeHandlerDeviceFound(FLIR_CAMERA.Identity* identity, void* pArgs);
 
-    public unsafe delegate void NativeHandlerDeviceLost(std.NativeBasicString* name, void* pArgs);
+    public unsafe delegate void NativeHandlerDeviceLost(std.String* name, void* pArgs);
 
     public delegate void NativeHandlerErrorEvent(std.error_code ec);
 
-    public unsafe delegate void NativeHandlerImageReady(VALVOBEX_CAMERA.ImageInfo* pInfo, void* pArgs);
+    public unsafe delegate void NativeHandlerImageReady(FLIR_CAMERA.ImageInfo* pInfo, void* pArgs);
 
     public delegate void NativeHandlerStreamError(std.error_code ec);
 

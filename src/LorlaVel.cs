@@ -664,6 +664,22 @@ namespace LorlaVel
         }
 
         /// <summary>
+        /// Connect to the camera that the scanner found.
+        /// </summary>
+        /// <returns> ConnectionNoError when connected, otherwise the reason</returns>
+        public unsafe CameraError Connect(Identity identity)
+        {
+            // The native camera object is created once and keeps the pinned handlers for its
+            // whole life.
+            if (_pCameras == null)
+            {
+                _pCameras = CameraAdapter_create(m_handlerDeviceError, m_handlerStreamError, m_handlerErrorEvent, m_handlerImageReady);
+            }
+            _identity = identity;
+            return IpConfig.ConvertErrorCodeToCameraError(CameraAdapter_connect(_pCameras, identity.DeviceIdentifier));
+        }
+
+        /// <summary>
         /// Check if the adapter is connected to a camera.
         /// </summary>
         /// <returns> true when connected, otherwise false</returns>
@@ -707,6 +723,19 @@ namespace LorlaVel
                 throw new InvalidOperationException("Not connected");
             }
             return CameraAdapter_isGrabberReady(_pCameras);
+        }
+
+        /// <summary>
+        /// Start streaming; every frame raises ImageReady.
+        /// </summary>
+        public unsafe void StartGrabbing()
+        {
+            if (_pCameras == null)
+            {
+                throw new InvalidOperationException("Not connected");
+            }
+
+            CameraAdapter_startGrabbing(_pCameras);
         }
 
         /// <summary>
@@ -888,6 +917,90 @@ namespace LorlaVel
             return;
         }
 
+        /// <summary>
+        /// Called from native code when streaming stopped on an error.
+        /// </summary>
+        private void HandlerStreamError(std.error_code ec)
+        {
+            StreamErrorEventArgs args = new StreamErrorEventArgs();
+            args.ErrorCode = ec.value_;
+            raise_StreamError(this, args);
+        }
+
+        /// <summary>
+        /// Called from native code when the link to the camera is gone.
+        /// </summary>
+        private void HandlerErrorEvent(std.error_code ec)
+        {
+            NonRecoverableErrorEventArgs args = new NonRecoverableErrorEventArgs();
+            args.ErrorCode = ec.value_;
+            raise_NonRecoverableError(this, args);
+        }
+
+        /// <summary>
+        /// Called from native code for every frame. The native buffers are only valid during the
+        /// call, so their bytes are copied into buffers that are reused while the length stays.
+        /// </summary>
+        private unsafe void HandlerImageReady(FLIR_CAMERA.ImageInfo* pInfo, void* pArgs)
+        {
+            if (null == _imageData || _imageData.Length != pInfo->imageLength)
+            {
+                _imageData = new byte[pInfo->imageLength];
+            }
+            new Span<byte>(pInfo->image, pInfo->imageLength).CopyTo(_imageData);
+            if (null == _jpgData || _jpgData.Length != pInfo->jpgLength)
+            {
+                _jpgData = new byte[pInfo->jpgLength];
+            }
+            new Span<byte>(pInfo->jpg, pInfo->jpgLength).CopyTo(_jpgData);
+
+            if (null == _triggerInfo)
+            {
+                _triggerInfo = new TriggerInfo();
+            }
+            _triggerInfo.dp1_trig_type = pInfo->dp1_trig_type;
+            _triggerInfo.dp2_trig_type = pInfo->dp2_trig_type;
+            _triggerInfo.dp1_trig_state = pInfo->dp1_trig_state != 0;
+            _triggerInfo.dp2_trig_state = pInfo->dp2_trig_state != 0;
+            _triggerInfo.dp1_frame_ts = pInfo->dp1_frame_ts;
+            _triggerInfo.dp2_frame_ts = pInfo->dp2_frame_ts;
+            _triggerInfo.dp1_trig_count = pInfo->dp1_trig_count;
+            _triggerInfo.dp2_trig_count = pInfo->dp2_trig_count;
+            _triggerInfo.dp1_line_ts = pInfo->dp1_line_ts;
+            _triggerInfo.dp2_line_ts = pInfo->dp2_line_ts;
+
+            ImageReadyEventArgs args = _imageReadyEventArgs;
+            args.Image = _imageData;
+            args.Jpg = _jpgData;
+            args.Trigger = _triggerInfo;
+            args.FrameCounter = pInfo->frameCounter;
+            args.LostImages = pInfo->lostImages;
+            args.ZoomFactor = pInfo->zoomFactor;
+            args.PanX = pInfo->panX;
+            args.PanY = pInfo->panY;
+            args.FirstFusionX = pInfo->firstFusionX;
+            args.LastFusionX = pInfo->lastFusionX;
+            args.FirstFusionY = pInfo->firstFusionY;
+            args.LastFusionY = pInfo->lastFusionY;
+            args.WidthThermalImage = pInfo->widthThermalImage;
+            args.HeightThermalImage = pInfo->heightThermalImage;
+            args.WidthVisual = pInfo->widthVisual;
+            args.HeightVisual = pInfo->heightVisual;
+            raise_ImageReady(this, args);
+        }
+
+        /// <summary>
+        /// Destroys the native camera object; it disconnects first, so no handler is called after.
+        /// </summary>
+        private unsafe void Release()
+        {
+            if (null != _pCameras)
+            {
+                CameraAdapter_destroy(_pCameras);
+                _pCameras = null;
+            }
+        }
+
         private void Clear(bool disposing)
         {
             // Once disposed, repeated calls do nothing.
@@ -960,6 +1073,18 @@ namespace LorlaVel
         /// </summary>
         private unsafe FLIR_COMMUNICATIONS.Scanner* _scanner;
 
+        public unsafe FLIRScanner()
+        {
+            _disposed = false;
+
+            // definde a Member function as callback
+            m_handlerDeviceError = new NativeHandlerDeviceError(HandlerDeviceError);
+            // Must stay allocated for as long as the native scanner can report errors.
+            m_refHandleDeviceError = GCHandle.Alloc(m_handlerDeviceError);
+
+            _scanner = Scanner_create(m_handlerDeviceError);
+        }
+
         private void DisposeManaged()
         {
             // This is the explicit cleanup path, so finalization is suppressed after it.
@@ -971,6 +1096,20 @@ namespace LorlaVel
         {
             // This is the finalizer path.
             Clear(false);
+        }
+
+        /// <summary>
+        /// Start scanning the given interfaces; CameraFound and CameraLost are raised until Stop.
+        /// </summary>
+        public unsafe void Start(ScanDevicesFlag flags)
+        {
+            // Pinned like the error handler; Stop frees both handles once the scan has ended.
+            m_handlerDeviceFoundReady = new NativeHandlerDeviceFound(HandlerDeviceFoundEvent);
+            m_refHandleDeviceFoundReady = GCHandle.Alloc(m_handlerDeviceFoundReady);
+            m_handlerDeviceLostEvent = new NativeHandlerDeviceLost(HandlerDeviceLostEvent);
+            m_refHandleDeviceLostEvent = GCHandle.Alloc(m_handlerDeviceLostEvent);
+
+            Scanner_startScan(_scanner, flags, m_handlerDeviceFoundReady, m_handlerDeviceLostEvent);
         }
 
         public unsafe void Stop()
@@ -1054,6 +1193,58 @@ namespace LorlaVel
         }
 
         /// <summary>
+        /// Fills a new Identity from the native one: name, identifier and formats, the IP
+        /// settings of a network camera and the validity of a USB camera's settings. A null
+        /// native identity gives null.
+        /// </summary>
+        private unsafe Identity ConvertNativeIdentityToManaged(FLIR_CAMERA.Identity* identity)
+        {
+            if (identity == null)
+            {
+                return null;
+            }
+
+            Identity managed = new Identity();
+            managed.Name = ConvertNativeString(&identity->name);
+            managed.DeviceIdentifier = ConvertNativeString(&identity->deviceIdentifier);
+            managed.Formats = new StreamingFormat[identity->numFormats];
+            for (int i = 0; i < identity->numFormats; i++)
+            {
+                StreamingFormat format = new StreamingFormat();
+                format.Width = identity->formats[i].width;
+                format.Height = identity->formats[i].height;
+                format.Index = identity->formats[i].index;
+                format.Name = ConvertNativeString(&identity->formats[i].name);
+                managed.Formats[i] = format;
+            }
+
+            if (identity->interfaceType == (int)ScanDevicesFlag.Network)
+            {
+                managed.IpSettings.IsValid = true;
+                managed.IpSettings.IpAddress = ConvertNativeString(&identity->ipAddress);
+                managed.IpSettings.MacAddress = ConvertNativeString(&identity->macAddress);
+            }
+            else if (identity->interfaceType == (int)ScanDevicesFlag.Usb)
+            {
+                managed.UvcSettings.IsValid = true;
+            }
+            return managed;
+        }
+
+        /// <summary>
+        /// Same inline-or-heap std::string rule as the handlers.
+        /// </summary>
+        private static unsafe string ConvertNativeString(std.String* str)
+        {
+            sbyte* pStr = (sbyte*)str;
+            if (str->capacity_ >= 16)
+            {
+                pStr = str->str_;
+            }
+            return new string(pStr);
+        }
+
+        /// <summary>
         /// Same rules as the camera adapter's device error handler: a null message gives a null
         /// ErrorMessage, and the code is always reported.
         /// </summary>
@@ -1074,6 +1265,32 @@ namespace LorlaVel
             EventHandler<DeviceErrorEventArgs> handler = DeviceError;
             if (handler != null) handler(this, args);
             return;
+        }
+
+        private unsafe void Clear(bool disposing)
+        {
+            // Same order as the camera adapter's Clear.
+            if (!_disposed)
+            {
+                if (disposing)
+                {
+                    // Destroying the native scanner ends its scan first, so no callback comes
+                    // after it.
+                    if (null != _scanner)
+                    {
+                        Scanner_destroy(_scanner);
+                        _scanner = null;
+                    }
+                    _disposed = true;
+                }
+
+                if (null != m_handlerDeviceError)
+                {
+                    if (m_refHandleDeviceError.IsAllocated)
+                        m_refHandleDeviceError.Free();
+                    m_handlerDeviceError = null;
+                }
+            }
         }
 
         [HandleProcessCorruptedStateExceptions]
