@@ -40,8 +40,8 @@ namespace LorlaVel
         public unsafe CameraError Connect(Identity identity)
         {
             this.Disconnect();
-            this._pCamera = Module1.__ExtMarker_IpConfig__Create();
-            return ConvertErrorCodeToCameraError(Module1.__ExtMarker_IpConfig__Connect(this._pCamera, identity.DeviceIdentifier));
+            this._pCamera = NativeMethods.IpConfig_create();
+            return ConvertErrorCodeToCameraError(NativeMethods.IpConfig_connect(this._pCamera, identity.DeviceIdentifier));
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -53,7 +53,7 @@ namespace LorlaVel
                 return false;
             }
 
-            return Module1.__ExtMarker_IpConfig__IsConnected(_pCamera);
+            return NativeMethods.IpConfig_isConnected(_pCamera);
         }
 
         public unsafe void Disconnect()
@@ -61,15 +61,15 @@ namespace LorlaVel
             VALVOBEX_COMMUNICATIONS.NativeIpConfig* pNativeInstance = this._pCamera;
             if (pNativeInstance != null)
             {
-                Module1.__ExtMarker_IpConfig__Disconnect(pNativeInstance);
+                NativeMethods.IpConfig_disconnect(pNativeInstance);
                 // Disconnect tears down the native instance as well as the link, so after this
                 // call IsConnected, EnableDhcp and both DHCP properties report not connected until
                 // a new instance is assigned to _pCamera.
                 VALVOBEX_COMMUNICATIONS.NativeIpConfig* __pNativeInstanceToBeDeleted = this._pCamera;
                 if (__pNativeInstanceToBeDeleted != null)
                 {
-                    Module1.__ExtMarker_IpConfig__Destroy(__pNativeInstanceToBeDeleted);
-                    Module1.delete(__pNativeInstanceToBeDeleted, 4u);
+                    NativeMethods.IpConfig_destroy(__pNativeInstanceToBeDeleted);
+                    NativeMethods.delete(__pNativeInstanceToBeDeleted, 4u);
                 }
 
                 this._pCamera = null;
@@ -81,12 +81,12 @@ namespace LorlaVel
             VALVOBEX_COMMUNICATIONS.NativeIpConfig* pNativeInstance = this._pCamera;
             // The connection is checked before the native DHCP call, so a missing or disconnected
             // camera yields CameraNotConnected rather than a converted native code.
-            if (pNativeInstance == null || !Module1.__ExtMarker_IpConfig__IsConnected(pNativeInstance))
+            if (pNativeInstance == null || !NativeMethods.IpConfig_isConnected(pNativeInstance))
             {
                 return CameraError.CameraNotConnected;
             }
 
-            return ConvertErrorCodeToCameraError(Module1.__ExtMarker_IpConfig__EnableDhcp(this._pCamera));
+            return ConvertErrorCodeToCameraError(NativeMethods.IpConfig_enableDhcp(this._pCamera));
         }
 
         #endregion
@@ -101,12 +101,12 @@ namespace LorlaVel
                 VALVOBEX_COMMUNICATIONS.NativeIpConfig* _pCamera = this._pCamera;
                 // When there is no native instance or it is not connected, this reports false, so
                 // false can mean either "unsupported" or "no camera".
-                if (_pCamera == null || !Module1.__ExtMarker_IpConfig__IsConnected(_pCamera))
+                if (_pCamera == null || !NativeMethods.IpConfig_isConnected(_pCamera))
                 {
                     return false;
                 }
 
-                return Module1.__ExtMarker_IpConfig__IsSetDhcpSupported(this._pCamera);
+                return NativeMethods.IpConfig_isSetDhcpSupported(this._pCamera);
             }
         }
 
@@ -118,12 +118,12 @@ namespace LorlaVel
                 VALVOBEX_COMMUNICATIONS.NativeIpConfig* _pCamera = this._pCamera;
                 // As with IsSetDhcpSupported, false is also returned when no camera is connected,
                 // not only when DHCP is off.
-                if (_pCamera == null || !Module1.__ExtMarker_IpConfig__IsConnected(_pCamera))
+                if (_pCamera == null || !NativeMethods.IpConfig_isConnected(_pCamera))
                 {
                     return false;
                 }
 
-                return Module1.__ExtMarker_IpConfig__IsDhcpEnabled(this._pCamera);
+                return NativeMethods.IpConfig_isDhcpEnabled(this._pCamera);
             }
         }
 
@@ -211,8 +211,8 @@ namespace LorlaVel
                 // Destroy runs before delete, matching the order used in Disconnect; the native
                 // object is shut down first and its memory released second.
                 __pNativeInstanceToBeDeleted = _pCamera;
-                Module1.__ExtMarker_IpConfig__Destroy(__pNativeInstanceToBeDeleted);
-                Module1.delete(__pNativeInstanceToBeDeleted, 4u);
+                NativeMethods.IpConfig_destroy(__pNativeInstanceToBeDeleted);
+                NativeMethods.delete(__pNativeInstanceToBeDeleted, 4u);
             }
 
             // Clearing the pointer and setting the flag make a second Dispose or Clear a no-op, so

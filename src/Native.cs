@@ -134,34 +134,34 @@ namespace LorlaVel
     using FLIR_COMMUNICATIONS;
     using VALVOBEX_COMMUNICATIONS;
 
-    internal static unsafe class Module1
+    internal static unsafe class NativeMethods
     {
-        [DllImport("CameraCommunications", EntryPoint = "IpConfig_create")]
-        internal static extern NativeIpConfig* __ExtMarker_IpConfig__Create();
+        [DllImport("CameraCommunications")]
+        internal static extern NativeIpConfig* IpConfig_create();
 
-        [DllImport("CameraCommunications", EntryPoint = "IpConfig_connect")]
-        internal static extern int __ExtMarker_IpConfig__Connect(NativeIpConfig* pCamera, string deviceIdentifier);
+        [DllImport("CameraCommunications")]
+        internal static extern int IpConfig_connect(NativeIpConfig* pCamera, string deviceIdentifier);
 
-        [DllImport("CameraCommunications", EntryPoint = "IpConfig_isConnected")]
+        [DllImport("CameraCommunications")]
         [return: MarshalAs(UnmanagedType.U1)]
-        internal static extern bool __ExtMarker_IpConfig__IsConnected(NativeIpConfig* pCamera);
+        internal static extern bool IpConfig_isConnected(NativeIpConfig* pCamera);
 
-        [DllImport("CameraCommunications", EntryPoint = "IpConfig_disconnect")]
-        internal static extern void __ExtMarker_IpConfig__Disconnect(NativeIpConfig* pCamera);
+        [DllImport("CameraCommunications")]
+        internal static extern void IpConfig_disconnect(NativeIpConfig* pCamera);
 
-        [DllImport("CameraCommunications", EntryPoint = "IpConfig_destroy")]
-        internal static extern void __ExtMarker_IpConfig__Destroy(NativeIpConfig* pCamera);
+        [DllImport("CameraCommunications")]
+        internal static extern void IpConfig_destroy(NativeIpConfig* pCamera);
 
-        [DllImport("CameraCommunications", EntryPoint = "IpConfig_enableDhcp")]
-        internal static extern int __ExtMarker_IpConfig__EnableDhcp(NativeIpConfig* pCamera);
+        [DllImport("CameraCommunications")]
+        internal static extern int IpConfig_enableDhcp(NativeIpConfig* pCamera);
 
-        [DllImport("CameraCommunications", EntryPoint = "IpConfig_isSetDhcpSupported")]
+        [DllImport("CameraCommunications")]
         [return: MarshalAs(UnmanagedType.U1)]
-        internal static extern bool __ExtMarker_IpConfig__IsSetDhcpSupported(NativeIpConfig* pCamera);
+        internal static extern bool IpConfig_isSetDhcpSupported(NativeIpConfig* pCamera);
 
-        [DllImport("CameraCommunications", EntryPoint = "IpConfig_isDhcpEnabled")]
+        [DllImport("CameraCommunications")]
         [return: MarshalAs(UnmanagedType.U1)]
-        internal static extern bool __ExtMarker_IpConfig__IsDhcpEnabled(NativeIpConfig* pCamera);
+        internal static extern bool IpConfig_isDhcpEnabled(NativeIpConfig* pCamera);
 
         /// <summary>
         /// Frees memory that the library allocated; size is the size of the object.
