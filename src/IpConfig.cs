@@ -14,20 +14,19 @@ namespace LorlaVel
         private unsafe VALVOBEX_COMMUNICATIONS.NativeIpConfig* _pCamera;
 
         public unsafe IpConfig()
-            : base()
         {
             // No native instance exists until _pCamera is assigned; until then every query reports
             // not connected.
             this._pCamera = null;
         }
 
-        private void __dtor()
+        private void DisposeManaged()
         {
             this.Clear(true);
             GC.SuppressFinalize(this);
         }
 
-        private void __finalize()
+        private void DisposeUnmanaged()
         {
             this.Clear(false);
         }
@@ -47,41 +46,33 @@ namespace LorlaVel
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool IsConnected()
         {
-            VALVOBEX_COMMUNICATIONS.NativeIpConfig* _pCamera = this._pCamera;
-            if (_pCamera == null)
+            if (this._pCamera == null)
             {
                 return false;
             }
 
-            return NativeMethods.IpConfig_isConnected(_pCamera);
+            return NativeMethods.IpConfig_isConnected(this._pCamera);
         }
 
         public unsafe void Disconnect()
         {
-            VALVOBEX_COMMUNICATIONS.NativeIpConfig* pNativeInstance = this._pCamera;
-            if (pNativeInstance != null)
+            if (this._pCamera != null)
             {
-                NativeMethods.IpConfig_disconnect(pNativeInstance);
+                NativeMethods.IpConfig_disconnect(this._pCamera);
                 // Disconnect tears down the native instance as well as the link, so after this
                 // call IsConnected, EnableDhcp and both DHCP properties report not connected until
                 // a new instance is assigned to _pCamera.
-                VALVOBEX_COMMUNICATIONS.NativeIpConfig* __pNativeInstanceToBeDeleted = this._pCamera;
-                if (__pNativeInstanceToBeDeleted != null)
-                {
-                    NativeMethods.IpConfig_destroy(__pNativeInstanceToBeDeleted);
-                    NativeMethods.delete(__pNativeInstanceToBeDeleted, 4u);
-                }
-
+                NativeMethods.IpConfig_destroy(this._pCamera);
+                NativeMethods.delete(this._pCamera, 4u);
                 this._pCamera = null;
             }
         }
 
         public unsafe CameraError EnableDhcp()
         {
-            VALVOBEX_COMMUNICATIONS.NativeIpConfig* pNativeInstance = this._pCamera;
             // The connection is checked before the native DHCP call, so a missing or disconnected
             // camera yields CameraNotConnected rather than a converted native code.
-            if (pNativeInstance == null || !NativeMethods.IpConfig_isConnected(pNativeInstance))
+            if (this._pCamera == null || !NativeMethods.IpConfig_isConnected(this._pCamera))
             {
                 return CameraError.CameraNotConnected;
             }
@@ -98,10 +89,9 @@ namespace LorlaVel
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                VALVOBEX_COMMUNICATIONS.NativeIpConfig* _pCamera = this._pCamera;
                 // When there is no native instance or it is not connected, this reports false, so
                 // false can mean either "unsupported" or "no camera".
-                if (_pCamera == null || !NativeMethods.IpConfig_isConnected(_pCamera))
+                if (this._pCamera == null || !NativeMethods.IpConfig_isConnected(this._pCamera))
                 {
                     return false;
                 }
@@ -115,10 +105,9 @@ namespace LorlaVel
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                VALVOBEX_COMMUNICATIONS.NativeIpConfig* _pCamera = this._pCamera;
                 // As with IsSetDhcpSupported, false is also returned when no camera is connected,
                 // not only when DHCP is off.
-                if (_pCamera == null || !NativeMethods.IpConfig_isConnected(_pCamera))
+                if (this._pCamera == null || !NativeMethods.IpConfig_isConnected(this._pCamera))
                 {
                     return false;
                 }
@@ -142,42 +131,9 @@ namespace LorlaVel
                 {
                     return CameraError.ConnectionNoError;
                 }
-                case 1:
-                case 2:
-                case 3:
-                case 4:
-                case 5:
-                {
-                    return CameraError.UnkownError;
-                }
                 case 6:
                 {
                     return CameraError.ConnectionFailed;
-                }
-                case 7:
-                case 8:
-                case 9:
-                case 10:
-                case 11:
-                case 12:
-                case 13:
-                case 14:
-                case 15:
-                case 16:
-                case 17:
-                case 18:
-                case 19:
-                case 20:
-                case 21:
-                case 22:
-                case 23:
-                case 24:
-                case 25:
-                case 26:
-                case 27:
-                case 28:
-                {
-                    return CameraError.UnkownError;
                 }
                 case 29:
                 {
@@ -204,15 +160,12 @@ namespace LorlaVel
                 return;
             }
 
-            VALVOBEX_COMMUNICATIONS.NativeIpConfig* __pNativeInstanceToBeDeleted;
-            VALVOBEX_COMMUNICATIONS.NativeIpConfig* _pCamera = this._pCamera;
-            if (_pCamera != null)
+            if (this._pCamera != null)
             {
                 // Destroy runs before delete, matching the order used in Disconnect; the native
                 // object is shut down first and its memory released second.
-                __pNativeInstanceToBeDeleted = _pCamera;
-                NativeMethods.IpConfig_destroy(__pNativeInstanceToBeDeleted);
-                NativeMethods.delete(__pNativeInstanceToBeDeleted, 4u);
+                NativeMethods.IpConfig_destroy(this._pCamera);
+                NativeMethods.delete(this._pCamera, 4u);
             }
 
             // Clearing the pointer and setting the flag make a second Dispose or Clear a no-op, so
@@ -222,9 +175,9 @@ namespace LorlaVel
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool A_0)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (A_0)
+            if (disposing)
             {
                 this.Clear(true);
                 GC.SuppressFinalize(this);
