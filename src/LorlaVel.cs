@@ -598,7 +598,7 @@ namespace LorlaVel
         /// </summary>
         private unsafe FLIR_COMMUNICATIONS.CFLIRCameras* _pCameras;
         private NativeHandlerErrorEvent m_handlerErrorEvent;
-        private GCHandle m_refHandleCameraEvent;
+        private GCHandle m_refHandleErrorEvent;
         private NativeHandlerImageReady m_handlerImageReady;
         private GCHandle m_refHandleImageReady;
         private NativeHandlerDeviceError m_handlerDeviceError;
@@ -638,7 +638,7 @@ namespace LorlaVel
             // definde a Member function as callback
             m_handlerErrorEvent = new NativeHandlerErrorEvent(HandlerErrorEvent);
             // Must stay allocated for as long as native code can raise error events.
-            m_refHandleCameraEvent = GCHandle.Alloc(m_handlerErrorEvent);
+            m_refHandleErrorEvent = GCHandle.Alloc(m_handlerErrorEvent);
 
             // definde a Member function as callback
             m_handlerImageReady = new NativeHandlerImageReady(HandlerImageReady);
@@ -849,39 +849,39 @@ namespace LorlaVel
         }
 
         [SpecialName]
-        protected void raise_NonRecoverableError(object value0, NonRecoverableErrorEventArgs value1)
+        protected void raise_NonRecoverableError(object sender, NonRecoverableErrorEventArgs e)
         {
             // The handler is copied to a local so that a concurrent unsubscribe cannot null it
             // between the check and the call.
             var eventHandler = NonRecoverableError;
-            if (eventHandler != null) eventHandler(value0, value1);
+            if (eventHandler != null) eventHandler(sender, e);
         }
 
         [SpecialName]
-        protected void raise_ImageReady(object value0, ImageReadyEventArgs value1)
+        protected void raise_ImageReady(object sender, ImageReadyEventArgs e)
         {
             // The handler is copied to a local so that a concurrent unsubscribe cannot null it
             // between the check and the call.
             var eventHandler = ImageReady;
-            if (eventHandler != null) eventHandler(value0, value1);
+            if (eventHandler != null) eventHandler(sender, e);
         }
 
         [SpecialName]
-        protected void raise_DeviceError(object value0, DeviceErrorEventArgs value1)
+        protected void raise_DeviceError(object sender, DeviceErrorEventArgs e)
         {
             // The handler is copied to a local so that a concurrent unsubscribe cannot null it
             // between the check and the call.
             var eventHandler = DeviceError;
-            if (eventHandler != null) eventHandler(value0, value1);
+            if (eventHandler != null) eventHandler(sender, e);
         }
 
         [SpecialName]
-        protected void raise_StreamError(object value0, StreamErrorEventArgs value1)
+        protected void raise_StreamError(object sender, StreamErrorEventArgs e)
         {
             // The handler is copied to a local so that a concurrent unsubscribe cannot null it
             // between the check and the call.
             var eventHandler = StreamError;
-            if (eventHandler != null) eventHandler(value0, value1);
+            if (eventHandler != null) eventHandler(sender, e);
         }
 
         /// <summary>
@@ -903,7 +903,7 @@ namespace LorlaVel
                 // 40-character one is read through str_.
                 if (errorMsg->capacity_ >= 16)
                 {
-                    pStr = (sbyte*)errorMsg->str_;
+                    pStr = errorMsg->str_;
                 }
                 // The sbyte* string constructor reads up to the first zero byte and decodes with
                 // the system's default code page, so the native text must be zero-terminated.
@@ -914,7 +914,6 @@ namespace LorlaVel
             // the check and the call cannot leave a null reference to invoke.
             EventHandler<DeviceErrorEventArgs> handler = DeviceError;
             if (handler != null) handler(this, args);
-            return;
         }
 
         /// <summary>
@@ -1063,8 +1062,8 @@ namespace LorlaVel
 
         private NativeHandlerDeviceLost m_handlerDeviceLostEvent;
         private GCHandle m_refHandleDeviceLostEvent;
-        private NativeHandlerDeviceFound m_handlerDeviceFoundReady;
-        private GCHandle m_refHandleDeviceFoundReady;
+        private NativeHandlerDeviceFound m_handlerDeviceFound;
+        private GCHandle m_refHandleDeviceFound;
         private NativeHandlerDeviceError m_handlerDeviceError;
         private GCHandle m_refHandleDeviceError;
         private bool _disposed;
@@ -1104,12 +1103,12 @@ namespace LorlaVel
         public unsafe void Start(ScanDevicesFlag flags)
         {
             // Pinned like the error handler; Stop frees both handles once the scan has ended.
-            m_handlerDeviceFoundReady = new NativeHandlerDeviceFound(HandlerDeviceFoundEvent);
-            m_refHandleDeviceFoundReady = GCHandle.Alloc(m_handlerDeviceFoundReady);
+            m_handlerDeviceFound = new NativeHandlerDeviceFound(HandlerDeviceFoundEvent);
+            m_refHandleDeviceFound = GCHandle.Alloc(m_handlerDeviceFound);
             m_handlerDeviceLostEvent = new NativeHandlerDeviceLost(HandlerDeviceLostEvent);
             m_refHandleDeviceLostEvent = GCHandle.Alloc(m_handlerDeviceLostEvent);
 
-            Scanner_startScan(_scanner, flags, m_handlerDeviceFoundReady, m_handlerDeviceLostEvent);
+            Scanner_startScan(_scanner, flags, m_handlerDeviceFound, m_handlerDeviceLostEvent);
         }
 
         public unsafe void Stop()
@@ -1128,37 +1127,37 @@ namespace LorlaVel
                 m_handlerDeviceLostEvent = null;
             }
 
-            if (null != m_handlerDeviceFoundReady)
+            if (null != m_handlerDeviceFound)
             {
-                if (m_refHandleDeviceFoundReady.IsAllocated)
-                    m_refHandleDeviceFoundReady.Free();
-                m_handlerDeviceFoundReady = null;
+                if (m_refHandleDeviceFound.IsAllocated)
+                    m_refHandleDeviceFound.Free();
+                m_handlerDeviceFound = null;
             }
         }
 
 
         [SpecialName]
-        protected void raise_CameraFound(object value0, DeviceEventArgs value1)
+        protected void raise_CameraFound(object sender, DeviceEventArgs e)
         {
             // The handler is copied to a local for the same reason as the other raise methods.
             var eventHandler = CameraFound;
-            if (eventHandler != null) eventHandler(value0, value1);
+            if (eventHandler != null) eventHandler(sender, e);
         }
 
         [SpecialName]
-        protected void raise_CameraLost(object value0, DeviceLostEventArgs value1)
+        protected void raise_CameraLost(object sender, DeviceLostEventArgs e)
         {
             // The handler is copied to a local for the same reason as the other raise methods.
             var eventHandler = CameraLost;
-            if (eventHandler != null) eventHandler(value0, value1);
+            if (eventHandler != null) eventHandler(sender, e);
         }
 
         [SpecialName]
-        protected void raise_DeviceError(object value0, DeviceErrorEventArgs value1)
+        protected void raise_DeviceError(object sender, DeviceErrorEventArgs e)
         {
             // The handler is copied to a local for the same reason as the other raise methods.
             var eventHandler = DeviceError;
-            if (eventHandler != null) eventHandler(value0, value1);
+            if (eventHandler != null) eventHandler(sender, e);
         }
 
         private unsafe void HandlerDeviceLostEvent(std.String* name, void* pArgs)
@@ -1168,24 +1167,23 @@ namespace LorlaVel
             sbyte* pStr = (sbyte*)name;
             if (name->capacity_ >= 16)
             {
-                pStr = (sbyte*)name->str_;
+                pStr = name->str_;
             }
 
             // The lost device is reported by name only. Its Identity is not reconstructed.
             DeviceLostEventArgs args = new DeviceLostEventArgs(new string(pStr));
             EventHandler<DeviceLostEventArgs> handler = CameraLost;
             if (handler != null) handler(this, args);
-            return;
         }
 
         private unsafe void HandlerDeviceFoundEvent(FLIR_CAMERA.Identity* identity, void* pArgs)
         {
             // A null result from the conversion means no CameraFound event is raised for this
             // native identity.
-            Identity department = ConvertNativeIdentityToManaged(identity);
-            if (department != null)
+            Identity foundIdentity = ConvertNativeIdentityToManaged(identity);
+            if (foundIdentity != null)
             {
-                DeviceEventArgs args = new DeviceEventArgs(department);
+                DeviceEventArgs args = new DeviceEventArgs(foundIdentity);
 
                 EventHandler<DeviceEventArgs> handler = CameraFound;
                 if (handler != null) handler(this, args);
@@ -1218,13 +1216,13 @@ namespace LorlaVel
                 managed.Formats[i] = format;
             }
 
-            if (identity->interfaceType == (int)ScanDevicesFlag.Network)
+            if (identity->interfaceType == ScanDevicesFlag.Network)
             {
                 managed.IpSettings.IsValid = true;
                 managed.IpSettings.IpAddress = ConvertNativeString(&identity->ipAddress);
                 managed.IpSettings.MacAddress = ConvertNativeString(&identity->macAddress);
             }
-            else if (identity->interfaceType == (int)ScanDevicesFlag.Usb)
+            else if (identity->interfaceType == ScanDevicesFlag.Usb)
             {
                 managed.UvcSettings.IsValid = true;
             }
@@ -1257,14 +1255,13 @@ namespace LorlaVel
                 sbyte* pStr = (sbyte*)errorMsg;
                 if (errorMsg->capacity_ >= 16)
                 {
-                    pStr = (sbyte*)errorMsg->str_;
+                    pStr = errorMsg->str_;
                 }
                 args.ErrorMessage = new string(pStr);
             }
 
             EventHandler<DeviceErrorEventArgs> handler = DeviceError;
             if (handler != null) handler(this, args);
-            return;
         }
 
         private unsafe void Clear(bool disposing)

@@ -58,7 +58,7 @@ namespace FLIR_CAMERA
     {
         public std.String name;
         public std.String deviceIdentifier;
-        public int interfaceType;
+        public LorlaVel.ScanDevicesFlag interfaceType;
         public std.String ipAddress;
         public std.String macAddress;
         public Format* formats;
